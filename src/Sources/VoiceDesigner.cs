@@ -179,7 +179,7 @@ class VoiceDesigner
     {
         try
         {
-            string safe = new string(System.Linq.Enumerable.Select(name.Text, c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()).Trim();
+            string safe = new string(name.Text.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()).Trim();
             if (safe.Length == 0) safe = "My original voice";
             Microsoft.Win32.SaveFileDialog dialog = new Microsoft.Win32.SaveFileDialog();
             dialog.Filter = "WAV audio (*.wav)|*.wav"; dialog.FileName = safe + ".wav"; dialog.AddExtension = true;
